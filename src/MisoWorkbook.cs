@@ -50,7 +50,9 @@ namespace MisoLargeLoadStream
 
             hasCurrentColumnLayout = header.SequenceEqual(Columns);
 
-            for (int line = 2; line <= (worksheet.LastRowUsed()?.RowNumber() ?? 0); line++)
+            int lastLine = worksheet.LastRowUsed()?.RowNumber() ?? 0;
+
+            for (int line = 2; line <= lastLine; line++)
             {
                 IXLCell Cell(string column) => columns.TryGetValue(column, out int index) ? worksheet.Cell(line, index) : null;
                 string Text(string column) => Cell(column) is IXLCell cell ? GetText(cell) : string.Empty;

@@ -72,6 +72,9 @@ namespace MisoLargeLoadStream
                 return false;
             }
 
+            if (!initialized)
+                log($"WARNING: {hostName} console program gave no answer that \"{adapterName}\" was initialized.", ConsoleColor.Yellow);
+
             return initialized;
         }
     }

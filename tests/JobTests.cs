@@ -151,6 +151,17 @@ namespace MisoLargeLoadStream.Tests
             Assert.Equal("1", tool.Sql("SELECT COUNT(*) FROM OutputStreamDevicePhasor WHERE Label = 'B345BUS1_____1VA'"));
             Assert.Equal("3|13|34", tool.Sql(Counts));
 
+            // An older column layout is rewritten, keeping the values
+            using (XLWorkbook workbook = new(tool.Workbook))
+            {
+                workbook.Worksheet(1).Column(Array.IndexOf(MisoWorkbook.Columns, nameof(MisoConfigRow.StationName)) + 1).Delete();
+                workbook.Save();
+            }
+
+            Assert.Contains("MISO workbook layout is out of date - updating layout, values are kept.", tool.Run(string.Empty).Output);
+            Assert.Contains(MisoWorkbook.Read(tool.Workbook, out bool hasCurrentColumnLayout), row => row.SigEmsDevice == "BUS1_____");
+            Assert.True(hasCurrentColumnLayout);
+
             // A device-level value out of range stops before the database
             string updatedOn = tool.Sql("SELECT UpdatedOn FROM OutputStream");
             EditWorkbook(tool, null, nameof(MisoConfigRow.StnDeviceID), "100");
@@ -166,8 +177,12 @@ namespace MisoLargeLoadStream.Tests
             using ToolRun tool = WithSelectedDevices();
             tool.Run(string.Empty);
 
-            Assert.Contains("DRY RUN: nothing was published.", tool.Run(string.Empty, "-publish", "-dryrun").Output);
-            (int exitCode, string output) = tool.Run("n\n", "-publish");
+            (int exitCode, string output) = tool.Run(string.Empty, "-publish", "-dryrun");
+            Assert.Contains("Publish steps:", output);
+            Assert.Contains("DRY RUN: nothing was published.", output);
+            Assert.DoesNotContain("[y/N]", output);
+
+            (exitCode, output) = tool.Run("n\n", "-publish");
             Assert.Equal(1, exitCode);
             Assert.Contains("Publish canceled - no changes were made.", output);
             Assert.Equal("MISO_LLOUT_DRAFT|0", tool.Sql("SELECT Acronym, Enabled FROM OutputStream"));

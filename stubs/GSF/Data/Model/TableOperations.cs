@@ -11,7 +11,7 @@ namespace GSF.Data.Model
     {
         private const string KeyColumn = "ID";
         private static readonly PropertyInfo[] s_properties = typeof(T).GetProperties().Where(property => property.CanWrite).ToArray();
-        private static readonly PropertyInfo[] s_values = s_properties.Where(property => property.Name != KeyColumn).ToArray();
+        private static readonly PropertyInfo[] s_valueProperties = s_properties.Where(property => property.Name != KeyColumn).ToArray();
         private readonly AdoDataConnection m_connection;
 
         public TableOperations(AdoDataConnection connection)
@@ -38,9 +38,9 @@ namespace GSF.Data.Model
         }
 
         public int AddNewRecord(T record) =>
-            m_connection.ExecuteNonQuery($"INSERT INTO {typeof(T).Name} ({string.Join(", ", s_values.Select(property => property.Name))}) VALUES ({string.Join(", ", s_values.Select((_, index) => $"{{{index}}}"))})", s_values.Select(property => property.GetValue(record)).ToArray());
+            m_connection.ExecuteNonQuery($"INSERT INTO {typeof(T).Name} ({string.Join(", ", s_valueProperties.Select(property => property.Name))}) VALUES ({string.Join(", ", s_valueProperties.Select((_, index) => $"{{{index}}}"))})", s_valueProperties.Select(property => property.GetValue(record)).ToArray());
 
         public int UpdateRecord(T record) =>
-            m_connection.ExecuteNonQuery($"UPDATE {typeof(T).Name} SET {string.Join(", ", s_values.Select((property, index) => $"{property.Name} = {{{index}}}"))} WHERE {KeyColumn} = {{{s_values.Length}}}", s_values.Select(property => property.GetValue(record)).Append(typeof(T).GetProperty(KeyColumn).GetValue(record)).ToArray());
+            m_connection.ExecuteNonQuery($"UPDATE {typeof(T).Name} SET {string.Join(", ", s_valueProperties.Select((property, index) => $"{property.Name} = {{{index}}}"))} WHERE {KeyColumn} = {{{s_valueProperties.Length}}}", s_valueProperties.Select(property => property.GetValue(record)).Append(typeof(T).GetProperty(KeyColumn).GetValue(record)).ToArray());
     }
 }
