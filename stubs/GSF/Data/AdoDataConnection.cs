@@ -63,7 +63,10 @@ namespace GSF.Data
         private IDbCommand CreateCommand(string sqlFormat, object[] parameters)
         {
             IDbCommand command = Connection.CreateCommand();
-            command.SetQuery(ParameterizedQueryString(sqlFormat, parameters.Select((_, index) => $"p{index}").ToArray()), parameters);
+            string[] names = parameters.Select((_, index) => $"p{index}").ToArray();
+
+            // Bound by name, so {1} may come before {0} in the SQL
+            command.SetQuery(ParameterizedQueryString(sqlFormat, names), names.Select(name => "@" + name).ToArray(), parameters);
             return command;
         }
 

@@ -12,14 +12,15 @@ namespace GSF.Data
         /// </summary>
         public static int ExecuteNonQuery(this IDbCommand command, string sql, params object[] parameters)
         {
-            command.SetQuery(sql, parameters);
+            command.SetQuery(sql, Regex.Matches(sql, @"@\w+").Cast<Match>().Select(match => match.Value).Distinct().ToArray(), parameters);
             return command.ExecuteNonQuery();
         }
 
-        internal static void SetQuery(this IDbCommand command, string sql, object[] parameters)
+        /// <summary>
+        /// Sets the SQL and gives each parameter name the value at its index.
+        /// </summary>
+        internal static void SetQuery(this IDbCommand command, string sql, string[] names, object[] parameters)
         {
-            string[] names = Regex.Matches(sql, @"@\w+").Cast<Match>().Select(match => match.Value).Distinct().ToArray();
-
             command.CommandText = sql;
 
             for (int i = 0; i < names.Length && i < parameters.Length; i++)
