@@ -92,7 +92,8 @@ namespace MisoLargeLoadStream
 
         /// <summary>
         /// Writes the rows in the order given, values as text. A SigNominalKV that follows the
-        /// device's first row is written as a formula pointing at that row's SigNominalKV cell.
+        /// device's first row is written as a formula pointing at that row's SigNominalKV cell, as
+        /// text, so that a blank there reads back blank rather than 0.
         /// </summary>
         public static void Write(string fileName, IList<MisoConfigRow> rows, string hostName)
         {
@@ -125,7 +126,7 @@ namespace MisoLargeLoadStream
                 if (!firstLines.TryGetValue(row.SourceDevice ?? string.Empty, out int firstLine))
                     firstLines[row.SourceDevice ?? string.Empty] = line;
                 else if (row.SigNominalKVFollows)
-                    worksheet.Cell(line, nominalKVColumn).FormulaA1 = worksheet.Cell(firstLine, nominalKVColumn).Address.ToStringRelative();
+                    worksheet.Cell(line, nominalKVColumn).FormulaA1 = worksheet.Cell(firstLine, nominalKVColumn).Address.ToStringRelative() + "&\"\"";
             }
 
             workbook.SaveAs(fileName);

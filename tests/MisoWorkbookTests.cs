@@ -39,6 +39,15 @@ namespace MisoLargeLoadStream.Tests
             }
 
             Assert.Equal(new[] { "500", "500", "69", "138" }, MisoWorkbook.Read(m_fileName, out _).Select(row => row.SigNominalKV));
+
+            // A first row cleared by the user leaves the following rows blank, not 0
+            using (XLWorkbook workbook = new(m_fileName))
+            {
+                workbook.Worksheet(1).Cell(2, Array.IndexOf(MisoWorkbook.Columns, nameof(MisoConfigRow.SigNominalKV)) + 1).Clear(XLClearOptions.Contents);
+                workbook.Save();
+            }
+
+            Assert.Equal(new[] { "", "", "69", "138" }, MisoWorkbook.Read(m_fileName, out _).Select(row => row.SigNominalKV));
         }
 
         [Fact]
