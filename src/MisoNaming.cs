@@ -60,7 +60,7 @@ namespace MisoLargeLoadStream
                    string.Equals(sourceKey, RocofKey, StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>"VA" for an Ia phasor: channel type plus phase code.</summary>
+        /// <summary>"IA" for an Ia phasor: channel type plus phase code.</summary>
         public static string GetTypeCode(Phasor phasor)
         {
             // An empty Type yields '\0' from FirstOrDefault, so anything but I, including blank or
@@ -92,7 +92,7 @@ namespace MisoLargeLoadStream
                     break;
             }
 
-            // E.g. Type "current" and Phase "a" give "IA"; Phase "+" gives "V1" or "I1".
+            // E.g. Type "I" and Phase "a" give "IA"; Phase "+" gives "V1" or "I1".
             return string.Format("{0}{1}", type, phase);
         }
 
