@@ -131,7 +131,7 @@ public sealed class MisoConfiguration
             string acronym = device.Acronym.Trim();
 
             // Frequency and rate of change rows are added for every device
-            foreach (string sourceKey in new[] { "[FREQ]", "[DFDT]" })
+            foreach (string sourceKey in new[] { MisoNaming.FrequencyKey, MisoNaming.RocofKey })
             {
                 // Saved frequency rows already put their keys in mergedKeys, in any case, so only
                 // missing [FREQ]/[DFDT] rows are added here.
@@ -192,7 +192,7 @@ public sealed class MisoConfiguration
     private static bool HasFrequencyMeasurement(ILookup<int, string> signalTypes, Device device, string sourceKey)
     {
         // Any key other than [DFDT] is checked as FREQ.
-        string signalType = string.Equals(sourceKey, "[DFDT]", StringComparison.OrdinalIgnoreCase) ? "DFDT" : "FREQ";
+        string signalType = string.Equals(sourceKey, MisoNaming.RocofKey, StringComparison.OrdinalIgnoreCase) ? "DFDT" : "FREQ";
 
         return signalTypes[device.ID].Contains(signalType, s_comparer);
     }
@@ -316,7 +316,7 @@ public sealed class MisoConfiguration
                 int kv = row.Phasor?.BaseKV > 0 ? row.Phasor.BaseKV : maxKV;
                 // "A" and "B" are the defaults that ValidateSignalName accepts for frequency and
                 // phasor rows.
-                row.SigLocation = AssignIfBlank(row.SigLocation, row.IsFrequencyRow ? "A" : "B", "SigLocation", proxies);
+                row.SigLocation = AssignIfBlank(row.SigLocation, row.IsFrequencyRow ? MisoNaming.AnalogLocation : MisoNaming.DefaultLocation, "SigLocation", proxies);
                 row.SigEmsDevice = AssignIfBlank(row.SigEmsDevice, row.IsFrequencyRow ? MisoNaming.FrequencyDeviceName : MisoNaming.ProxyEmsDevice(device.Acronym), "SigEmsDevice", proxies);
 
                 // The first row of each device sets the station kV, and the following show their own phasor value or the blank state.
@@ -461,8 +461,8 @@ public sealed class MisoConfiguration
             // After the uniformity check the first row stands for the device. If values differ,
             // errors are already recorded and the device is skipped at the end.
             MisoConfigRow first = deviceRows[0];
-            string? stationError = MisoNaming.CheckTextPart(first.StnControlArea, 4, nameof(MisoConfigRow.StnControlArea));
-            string? emsStationError = MisoNaming.CheckTextPart(first.StnEmsStation, 10, nameof(MisoConfigRow.StnEmsStation));
+            string? stationError = MisoNaming.CheckTextPart(first.StnControlArea, MisoNaming.ControlAreaLength, nameof(MisoConfigRow.StnControlArea));
+            string? emsStationError = MisoNaming.CheckTextPart(first.StnEmsStation, MisoNaming.EmsStationLength, nameof(MisoConfigRow.StnEmsStation));
             string? deviceIDError = MisoNaming.CheckNumberPart(first.StnDeviceID, 1, 99, nameof(MisoConfigRow.StnDeviceID), out int stationDeviceID);
             string? stationName = null;
 
@@ -556,19 +556,18 @@ public sealed class MisoConfiguration
     {
         List<string> errors = new();
         string location = row.SigLocation ?? string.Empty;
-        const string PhasorLocations = "BLTGRCS";
 
         if (row.IsFrequencyRow)
         {
             // Frequency and ROCOF are analog measurements, and MISO requires the fixed non-phasor location and bus/system device
-            if (location != "A")
+            if (location != MisoNaming.AnalogLocation)
                 errors.Add($"SigLocation \"{location}\" is invalid for frequency and ROCOF - must be A (non-phasor analog).");
         }
-        else if (location.Length != 1 || PhasorLocations.IndexOf(location[0]) < 0)
+        else if (location.Length != 1 || MisoNaming.PhasorLocations.IndexOf(location[0]) < 0)
         {
             errors.Add(location.Length == 0
-                ? $"SigLocation is blank - enter one of {string.Join(", ", PhasorLocations.ToCharArray())} (B = bus side including loads)."
-                : $"SigLocation \"{location}\" is invalid for a phasor - use one of {string.Join(", ", PhasorLocations.ToCharArray())}.");
+                ? $"SigLocation is blank - enter one of {string.Join(", ", MisoNaming.PhasorLocations.ToCharArray())} (B = bus side including loads)."
+                : $"SigLocation \"{location}\" is invalid for a phasor - use one of {string.Join(", ", MisoNaming.PhasorLocations.ToCharArray())}.");
         }
 
         // The 1-999 range fits the three-digit "000" format used in the signal name.
@@ -577,7 +576,7 @@ public sealed class MisoConfiguration
         if (error is not null)
             errors.Add(error);
 
-        error = MisoNaming.CheckTextPart(row.SigEmsDevice, 9, nameof(MisoConfigRow.SigEmsDevice));
+        error = MisoNaming.CheckTextPart(row.SigEmsDevice, MisoNaming.EmsDeviceLength, nameof(MisoConfigRow.SigEmsDevice));
 
         if (error is not null)
             errors.Add(error);
