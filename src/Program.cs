@@ -511,9 +511,9 @@ namespace MisoLargeLoadStream
 
             string configFilePath = configFile.Configuration.FilePath;
 
-            settings.Add(ControlAreaSetting, "MISO", "Default MISO PMU station name characters 1-4 for new devices, i.e., MISO EMS model control area: exactly 4 characters using A-Z, 0-9 and underscores, e.g., MISO or EES_ (BPM-033 8.9.1). Can be changed per device in the MISO workbook.", false, SettingScope.Application);
-            settings.Add(FramesPerSecondSetting, 60, "Draft output stream frame rate, applied on every run. MISO BPM-033 requires 60 frames per second.", false, SettingScope.Application);
-            settings.Add(CommandChannelSetting, "port=4712; interface=0.0.0.0", "Draft output stream TCP command channel, applied on every run, e.g., to change the TCP port MISO connects to; data is published over this channel. Must include port; interface=0.0.0.0 listens on all IPv4 interfaces. Leave empty to keep the command channel of an existing draft, or copy it from the live stream.", false, SettingScope.Application);
+            settings.Add(ControlAreaSetting, MisoNaming.DefaultControlArea, "Default MISO PMU station name characters 1-4 for new devices, i.e., MISO EMS model control area: exactly 4 characters using A-Z, 0-9 and underscores, e.g., MISO or EES_ (BPM-033 8.9.1). Can be changed per device in the MISO workbook.", false, SettingScope.Application);
+            settings.Add(FramesPerSecondSetting, DraftStreamBuilder.DefaultFramesPerSecond, "Draft output stream frame rate, applied on every run. MISO BPM-033 requires 60 frames per second.", false, SettingScope.Application);
+            settings.Add(CommandChannelSetting, DraftStreamBuilder.DefaultCommandChannel, "Draft output stream TCP command channel, applied on every run, e.g., to change the TCP port MISO connects to; data is published over this channel. Must include port; interface=0.0.0.0 listens on all IPv4 interfaces. Leave empty to keep the command channel of an existing draft, or copy it from the live stream.", false, SettingScope.Application);
 
             // Uppercased before the check, so "miso" is accepted as MISO.
             string controlArea = settings[ControlAreaSetting].Value.Trim().ToUpperInvariant();
