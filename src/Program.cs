@@ -182,7 +182,7 @@ namespace MisoLargeLoadStream
             {
                 // Falls back to AUTOGEN when no current user ID is available. Builder messages
                 // that start with "WARNING" are shown in yellow.
-                DraftStreamBuilder builder = new DraftStreamBuilder(connection, host.NodeID, UserInfo.CurrentUserID ?? DefaultUserID, message => WriteLine(message, message.StartsWith("WARNING") ? (ConsoleColor?)ConsoleColor.Yellow : null)) { FramesPerSecond = framesPerSecond, CommandChannel = commandChannel };
+                DraftStreamBuilder builder = new DraftStreamBuilder(connection, host.NodeID, UserInfo.CurrentUserID ?? DefaultUserID, message => WriteLine(message, message.StartsWith("WARNING") ? ConsoleColor.Yellow : null)) { FramesPerSecond = framesPerSecond, CommandChannel = commandChannel };
 
                 // Publish works only from the existing draft in the database, so the device group,
                 // workbook and settings for frame rate and channel play no part in it.
