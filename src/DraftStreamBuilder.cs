@@ -91,7 +91,7 @@ namespace MisoLargeLoadStream
                 // The ID is cached after the first lookup, because it is checked for every device
                 // in a group.
                 if (m_virtualProtocolID is not null)
-                    return m_virtualProtocolID.GetValueOrDefault();
+                    return m_virtualProtocolID.Value;
 
                 int? virtualProtocolID = m_connection.ExecuteScalar<int?>("SELECT ID FROM Protocol WHERE Acronym = {0}", "VirtualInput");
 
@@ -100,9 +100,9 @@ namespace MisoLargeLoadStream
                 if (virtualProtocolID is null)
                     throw new InvalidOperationException("Failed to find \"VirtualInput\" protocol in configuration database - cannot manage device groups.");
 
-                m_virtualProtocolID = virtualProtocolID.GetValueOrDefault();
+                m_virtualProtocolID = virtualProtocolID;
 
-                return m_virtualProtocolID.GetValueOrDefault();
+                return virtualProtocolID.Value;
             }
         }
 

@@ -209,10 +209,10 @@ public sealed class MisoConfiguration
         List<string> upperCased = new();
 
         // MISO text parts must be upper case while Notes preserves what the user typed
-        row.StnControlArea = ToUpper(row.StnControlArea, "StnControlArea", upperCased)!;
-        row.StnEmsStation = ToUpper(row.StnEmsStation, "StnEmsStation", upperCased)!;
-        row.SigLocation = ToUpper(row.SigLocation, "SigLocation", upperCased)!;
-        row.SigEmsDevice = ToUpper(row.SigEmsDevice, "SigEmsDevice", upperCased)!;
+        row.StnControlArea = ToUpper(row.StnControlArea, "StnControlArea", upperCased);
+        row.StnEmsStation = ToUpper(row.StnEmsStation, "StnEmsStation", upperCased);
+        row.SigLocation = ToUpper(row.SigLocation, "SigLocation", upperCased);
+        row.SigEmsDevice = ToUpper(row.SigEmsDevice, "SigEmsDevice", upperCased);
 
         if (upperCased.Count > 0)
             changes.Add($"Converted {string.Join(", ", upperCased)} to upper case for {row.Description}");
@@ -222,7 +222,7 @@ public sealed class MisoConfiguration
     /// Returns the trimmed, upper-cased value and never null. The column is listed only when the
     /// case changed, so trimming alone is not logged.
     /// </summary>
-    private static string? ToUpper(string? value, string column, List<string> upperCased)
+    private static string ToUpper(string? value, string column, List<string> upperCased)
     {
         value = (value ?? string.Empty).Trim();
 
