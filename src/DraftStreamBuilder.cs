@@ -17,7 +17,7 @@ namespace MisoLargeLoadStream
     {
         /// <summary>
         /// "AccessID" value used to mark device group records as not being available for Synchrophasor Device
-        /// Configuration / Manager. With this value, device groups are not shown in the user interface, even to adminstrators.
+        /// Configuration / Manager. With this value, device groups are not shown in the user interface, even to administrators.
         /// </summary>
         public const int DeviceGroupAccessID = -99999;
 
@@ -52,7 +52,7 @@ namespace MisoLargeLoadStream
         #region [ Constructors ]
 
         /// <summary>
-        /// Creats a new <see cref="DraftStreamBuilder"/> instance.
+        /// Creates a new <see cref="DraftStreamBuilder"/> instance.
         /// </summary>
         /// <param name="connection">Open database connection to configuration database.</param>
         /// <param name="nodeID">Configured node ID for configuration entities.</param>
@@ -153,7 +153,7 @@ namespace MisoLargeLoadStream
                 Acronym = acronym,
                 Name = name,
                 CompanyID = companyID,
-                AccessID = DeviceGroupAccessID, // Do not show as a selectable device in DG/PDC users interfaces
+                AccessID = DeviceGroupAccessID, // Do not show as a selectable device in DG/PDC user interfaces
                 ProtocolID = VirtualProtocolID, // Device group - no direct subscriber connection
                 InterconnectionID = 1,
                 ConnectionString = "deviceIDs=",

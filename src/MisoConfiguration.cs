@@ -125,7 +125,7 @@ public sealed class MisoConfiguration
             mergedRows.Add(row);
         }
 
-        // Add rows for device Definitions that defined in the group but not yet in the configuration
+        // Add rows for devices that are in the group but not yet in the configuration
         foreach (Device device in groupDevices)
         {
             string acronym = device.Acronym.Trim();
